@@ -571,6 +571,7 @@ namespace DesktopReader
                     task.CentralResponse = status;
                     e.Result = task;
                     Error(task.Message);
+                    return;
                 }
             }
             else
@@ -612,6 +613,7 @@ namespace DesktopReader
 
             if (CheckSessionValid)
             {
+                UpdateCodeSegmentConfiguration();
                 status = central.GetSystemConfig(ref xKeys);
 
                 if (status != CentralStatus.NO_ERROR)
@@ -739,11 +741,11 @@ namespace DesktopReader
 
                 Int32 i = 3;                // set default value to 3 = Classic, Desfire,  default is 6
                 
-                Int32.TryParse(central.GetCentralSetting("WriteAddressClassic"), out i);
+                i = Utils.ParseString(central.GetCentralSetting("WriteAddressClassic"), i);
                 new_segment.FileIDClassic = i;
 
                 i = 6;
-                Int32.TryParse(central.GetCentralSetting("WriteAddressDESFire"), out i);
+                i = Utils.ParseString(central.GetCentralSetting("WriteAddressDESFire"), i);
                 new_segment.FileIDDESFire = i;
 
                 // Save to settings
@@ -2023,15 +2025,15 @@ namespace DesktopReader
                     break;
                 case ToolTipIcon.Error:
                     icon1 = 1;
-                    Error(lastMsg);
+                    Error(msg);
                     break;
                 case ToolTipIcon.None:
                     icon1 = 2;
-                    mDebug(lastMsg);
+                    mDebug(msg);
                     break;
                 case ToolTipIcon.Warning:
                     icon1 = 0;
-                    Warn(lastMsg);
+                    Warn(msg);
                     break;
                 default:
                     icon1 = 1;
@@ -2362,6 +2364,7 @@ namespace DesktopReader
             this.notifyIcon1.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon1.Icon")));
             this.notifyIcon1.Text = "Desktop reader";
             this.notifyIcon1.Visible = true;
+            this.notifyIcon1.BalloonTipClicked += new System.EventHandler(this.notifyIcon1_BalloonTipClicked);
             this.notifyIcon1.Click += new System.EventHandler(this.notifyIcon1_Click);
             this.notifyIcon1.DoubleClick += new System.EventHandler(this.notifyIcon1_DoubleClick);
             this.notifyIcon1.MouseDoubleClick += new System.Windows.Forms.MouseEventHandler(this.notifyIcon1_MouseDoubleClick);

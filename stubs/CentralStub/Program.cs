@@ -12,7 +12,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 
-class CentralStub
+public class CentralStub
 {
     private readonly string dataFile;
     private string session;

@@ -1,0 +1,150 @@
+using System;
+using System.Linq;
+using Microsoft.Win32;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DesktopReader.Tests
+{
+    /// <summary>
+    /// Start, reader detection, keyboard wedge, settings, the sleep and exit (J1,
+    /// J2, J3, J13, J15, J16), through the program's main window.
+    /// </summary>
+    public class ProgramTests
+    {
+        private static string[] Messages(App app)
+        {
+            return app.OnUI(() => app.Field<ListView>("lstwMessages").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+        }
+
+        [Fact]
+        public void StartListsTheDevicesNewestFirst()
+        {
+            using (new Devices())
+            using (App app = new App())
+            {
+                Log.WaitFor("Remote key receiver connected", app.Start);
+                Assert.Equal(new[] { "Remote key receiver connected", "Reader connected" }, Messages(app).Take(2));
+            }
+        }
+
+        [Fact]
+        public void MessageListKeepsTheLastSix()
+        {
+            using (new Devices())
+            using (App app = new App())
+            {
+                for (int i = 0; i < 8; i++)
+                {
+                    app.Call("AddMessageToList", "message " + i, "", 2);
+                    Thread.Sleep(5);
+                }
+                Assert.Equal(new[] { "message 7", "message 6", "message 5", "message 4", "message 3", "message 2" }, Messages(app));
+            }
+        }
+
+        [Fact]
+        public void ReaderTypeAndFirmwareAreRead()
+        {
+            using (new Devices(reader: "0=2\n2=260\n"))
+            using (App app = new App(s => s.setSendCardToApp = false))
+            {
+                Log.WaitFor("Reader connected", app.Start);
+                app.WaitForReaderThread();
+                // a prox reader only sends cards to the active window
+                Assert.True(Properties.Settings.Default.setSendCardToApp);
+                Assert.Equal("260", Properties.Settings.Default.ReaderFirmware);
+            }
+        }
+
+        [Fact]
+        public void NoReaderDetected()
+        {
+            using (new Devices(reader: null))
+            using (App app = new App())
+            {
+                Log.WaitFor("No reader detected", app.Start);
+            }
+        }
+
+        [Fact]
+        public void CardIsSentToTheActiveWindowOnce()
+        {
+            using (Devices devices = new Devices())
+            using (App app = new App())
+            {
+                app.WaitForReaderThread();
+                devices.PresentCard(0x04A1B2C3);
+                Log.WaitFor("Card 04A1B2C3 was sent to the active window", app.Start);
+                Thread.Sleep(1000);
+                Assert.Equal(0, devices.Get(Devices.READER, 1));
+                Assert.Equal(1, Log.Occurrences("msg is Card 04A1B2C3 was sent to the active window", app.Start));
+            }
+        }
+    
+        private static T Control<T>(Settings form, string name)
+        {
+            return (T)typeof(Settings).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+        }
+
+        [Fact]
+        public void SettingsAreSavedOrDroppedAndANewServerIsContacted()
+        {
+            using (CentralServer central = new CentralServer())
+            using (new Devices())
+            using (App app = new App())
+            {
+                app.Call("llSettings_LinkClicked", null, null);
+                Settings form = app.Field<Settings>("settingsForm");
+                TextBox server = Control<TextBox>(form, "txtServerAddress");
+                app.OnUI(() => server.Text = "edited");
+                app.OnUI(() => { form.btnCancel.PerformClick(); return form.Visible; });
+                app.Call("menuItemSettings_Click", null, EventArgs.Empty);
+                Assert.Equal("", app.OnUI(() => server.Text));
+
+                app.OnUI(() =>
+                {
+                    Control<RadioButton>(form, "rbConnectToCentral").Checked = true;
+                    server.Text = central.Address;
+                    Control<TextBox>(form, "txtUsername").Text = "admin";
+                    Control<TextBox>(form, "txtPassword").Text = "admin";
+                    Control<Button>(form, "btnSave").PerformClick();
+                    return form.Visible;
+                });
+                Log.WaitFor("Connected to the central", app.Start);
+                Properties.Settings.Default.Reload();
+                Assert.Equal(central.Address, Properties.Settings.Default.setServerAddress);
+                Assert.False(Properties.Settings.Default.setSendCardToApp);
+            }
+        }
+
+        [Fact]
+        public void SleepDisconnectsAndResumeReconnectsTheReader()
+        {
+            using (Devices devices = new Devices())
+            using (App app = new App())
+            {
+                app.WaitForReaderThread();
+                int mark = Log.Count;
+                app.Call("OnPowerChange", null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                Log.WaitFor("Disconnecting reader", mark);
+                app.Call("OnPowerChange", null, new PowerModeChangedEventArgs(PowerModes.Resume));
+                Log.WaitFor("Reader thread has started", mark);
+                Thread.Sleep(700);
+                devices.PresentCard(0x04A1B2C3);
+                Log.WaitFor("Card 04A1B2C3 was sent to the active window", mark);
+            }
+        }
+
+        [Fact]
+        public void TrayQuitEndsTheProgram()
+        {
+            using (new Devices())
+            using (App app = new App())
+            {
+                app.Quit("menuItem1_Click", null, EventArgs.Empty);
+            }
+        }
+    }
+}
