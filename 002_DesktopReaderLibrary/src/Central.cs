@@ -169,6 +169,7 @@ namespace DesktopReaderLibrary
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Timeout = TIMEOUT_MS;
+                request.ReadWriteTimeout = TIMEOUT_MS;
                 using (Stream stream = request.GetRequestStream())
                 {
                     stream.Write(body, 0, body.Length);

@@ -12,7 +12,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 
-public class CentralStub
+class CentralStub
 {
     private readonly string dataFile;
     private string session;
@@ -110,6 +110,8 @@ public class CentralStub
         var answer = new List<string> { "Status=OK" };
         switch (command)
         {
+            case "session":
+                break;
             case "setting":
                 answer.Add("Value=" + setting(arg("Name")));
                 break;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -75,15 +76,15 @@ namespace DesktopReader.Tests
     }
 
     /// <summary>
-    /// The stand-in central (stubs/CentralStub) on a free port, with a copy of its data file, and
-    /// what it prints.
+    /// The stand-in central (stubs/CentralStub) run as the README runs it, on a free port, with a
+    /// copy of its data file; Output is what it prints.
     /// </summary>
     sealed class CentralServer : IDisposable
     {
         public readonly string Address;
         public readonly string DataFile = Path.GetTempFileName();
-        public readonly StringWriter Output = new StringWriter();
-        private readonly HttpListener listener;
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly Process process;
 
         public CentralServer(string replace = "", string with = "")
         {
@@ -94,13 +95,32 @@ namespace DesktopReader.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Address = "127.0.0.1:" + port;
-            Console.SetOut(TextWriter.Synchronized(Output));
-            listener = CentralStub.Start(port, DataFile);
+            ManualResetEvent started = new ManualResetEvent(false);
+            process = new Process();
+            process.StartInfo = new ProcessStartInfo("mono", "CentralStub.exe " + port + " " + DataFile)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            process.OutputDataReceived += (sender, e) =>
+            {
+                lock (output) output.AppendLine(e.Data);
+                started.Set();
+            };
+            process.Start();
+            process.BeginOutputReadLine();
+            Assert.True(started.WaitOne(20000), "the stand-in central did not start");
+        }
+
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
         }
 
         public void Dispose()
         {
-            listener.Close();
+            process.Kill();
+            process.WaitForExit();
             File.Delete(DataFile);
         }
     }
