@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 
 class CentralStub
 {
@@ -27,36 +26,15 @@ class CentralStub
     {
         int port = (args.Length > 0) ? int.Parse(args[0]) : 8080;
         string dataFile = (args.Length > 1) ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "central.txt");
-        Start(port, dataFile);
-        Console.WriteLine("Central stand-in on http://127.0.0.1:{0}/ with {1}", port, dataFile);
-        Thread.Sleep(Timeout.Infinite);
-    }
-
-    /// <summary>
-    /// Serves requests on a background thread until the listener is stopped.
-    /// </summary>
-    public static HttpListener Start(int port, string dataFile)
-    {
         CentralStub stub = new CentralStub(dataFile);
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
-        Thread thread = new Thread(() =>
+        Console.WriteLine("Central stand-in on http://127.0.0.1:{0}/ with {1}", port, dataFile);
+        while (true)
         {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    stub.Serve(listener.GetContext());
-                }
-                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-                {
-                }
-            }
-        });
-        thread.IsBackground = true;
-        thread.Start();
-        return listener;
+            stub.Serve(listener.GetContext());
+        }
     }
 
     private void Serve(HttpListenerContext context)
