@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using System.Threading;
@@ -65,6 +66,29 @@ namespace DesktopReader.Tests
             using (App app = new App())
             {
                 Log.WaitFor("No reader detected", app.Start);
+            }
+        }
+
+        [Fact]
+        public void ReaderRemovalAndArrivalAreFollowed()
+        {
+            const int WM_DEVICECHANGE = 0x0219, DBT_DEVICEARRIVAL = 0x8000, DBT_DEVICEREMOVECOMPLETE = 0x8004;
+            using (Devices devices = new Devices())
+            using (App app = new App())
+            {
+                app.WaitForReaderThread();
+                string file = File.ReadAllText(devices.FileOf(Devices.READER));
+                File.Delete(devices.FileOf(Devices.READER));
+                app.Call("WndProc", Message.Create(IntPtr.Zero, WM_DEVICECHANGE, (IntPtr)DBT_DEVICEREMOVECOMPLETE, IntPtr.Zero));
+                Log.WaitFor("msg is No reader detected", app.Start);
+                // the reader thread marks the reader missing once the message is shown
+                Thread.Sleep(500);
+
+                File.WriteAllText(devices.FileOf(Devices.READER), file);
+                app.Call("WndProc", Message.Create(IntPtr.Zero, WM_DEVICECHANGE, (IntPtr)DBT_DEVICEARRIVAL, IntPtr.Zero));
+                Log.WaitFor("New device connected to PC, but our reader is doing fine", app.Start);
+                devices.PresentCard(0x04A1B2C3);
+                Log.WaitFor("msg is Card 04A1B2C3 was sent to the active window", app.Start);
             }
         }
 
