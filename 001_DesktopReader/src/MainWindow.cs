@@ -2160,7 +2160,7 @@ namespace DesktopReader
                 return;
             }
 
-            if (this.WindowState != FormWindowState.Normal)
+            if (this.WindowState != FormWindowState.Normal || !this.Visible)
             {
                 Info("Showing Main window");
                 this.WindowState = FormWindowState.Normal;

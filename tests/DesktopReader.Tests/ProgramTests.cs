@@ -27,6 +27,13 @@ namespace DesktopReader.Tests
             {
                 Log.WaitFor("Remote key receiver connected", app.Start);
                 Assert.Equal(new[] { "Remote key receiver connected", "Reader connected" }, Messages(app).Take(2));
+
+                // Settings hides the main window; the tray menu's Open shows it again
+                app.Call("llSettings_LinkClicked", null, null);
+                Assert.False(app.OnUI(() => app.Window.Visible));
+                app.OnUI(() => { app.Field<Settings>("settingsForm").btnCancel.PerformClick(); return 0; });
+                app.Call("menuItemShowApp_Click", null, EventArgs.Empty);
+                Assert.True(app.OnUI(() => app.Window.Visible && app.Window.WindowState == FormWindowState.Normal));
             }
         }
 
