@@ -27,12 +27,12 @@ namespace DesktopReader
             var itemY = (ListViewItem)y;
             long valueX = long.Parse(itemX.SubItems[2].Text);
             long valueY = long.Parse(itemY.SubItems[2].Text);
-            int result;
+            int result = 0;
             if(valueX>valueY)
             {
                 result = -1;
             }
-            else
+            else if(valueX<valueY)
             {
                 result = +1;
             }

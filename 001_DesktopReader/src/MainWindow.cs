@@ -1284,7 +1284,7 @@ namespace DesktopReader
                 {
                     String balloon_msg = "error";
 
-                    if (Properties.Settings.Default.setLockerLock == true)
+                    if (Properties.Settings.Default.setLockerLock == true && msg.StartsWith("LOCKER"))
                     {
                         if(msg == "LOCKER_ERROR")
                         {
@@ -1789,7 +1789,7 @@ namespace DesktopReader
             }
             catch (Exception )
             {
-                ExitCardOperationWithError(e, task, status, rstatus);
+                ExitCardOperationWithError(e, task, status, ReaderStatus.OTHER_ERROR);
 
                 sw.Stop();
                 mDebug("###### TIME ALL ### Exit EXCEPTION time:{0} ms", sw.Elapsed.TotalMilliseconds);
@@ -1908,7 +1908,13 @@ namespace DesktopReader
 
             int waitTime = 2300;
 
-            lock (reader_token)
+            // The reader thread may wait for this thread while it holds the reader: its messages
+            // are handled until the reader is free.
+            while (!Monitor.TryEnter(reader_token, 50))
+            {
+                Application.DoEvents();
+            }
+            try
             {
                 if (task.CentralResponse == CentralStatus.NO_ERROR && task.ReaderResponse == ReaderStatus.OK)
                 {
@@ -1987,6 +1993,10 @@ namespace DesktopReader
                 }, waitTime);
 
             }
+            finally
+            {
+                Monitor.Exit(reader_token);
+            }
         }
 
         private void ShowBalloonAndScreenMsg(String msg, ToolTipIcon icon, bool skipBallon)
@@ -2025,15 +2035,15 @@ namespace DesktopReader
                     break;
                 case ToolTipIcon.Error:
                     icon1 = 1;
-                    Error(msg);
+                    Error("{0}", msg);
                     break;
                 case ToolTipIcon.None:
                     icon1 = 2;
-                    mDebug(msg);
+                    mDebug("{0}", msg);
                     break;
                 case ToolTipIcon.Warning:
                     icon1 = 0;
-                    Warn(msg);
+                    Warn("{0}", msg);
                     break;
                 default:
                     icon1 = 1;
@@ -2242,12 +2252,18 @@ namespace DesktopReader
 
             if (cardCheckerThread != null)
             {
-                cardCheckerThread.Join();
+                while (!cardCheckerThread.Join(50))
+                {
+                    Application.DoEvents();
+                }
             }
 
             if (EroneThread != null)
             {
-                EroneThread.Join();
+                while (!EroneThread.Join(50))
+                {
+                    Application.DoEvents();
+                }
             }
 
 
@@ -2272,7 +2288,7 @@ namespace DesktopReader
 
             String serverAddr = Properties.Settings.Default.setServerAddress;
 
-            if (serverAddr.IndexOf("http://") >= 0)
+            if (serverAddr.IndexOf("http://") >= 0 || serverAddr.IndexOf("https://") >= 0)
             {
                 Process.Start(serverAddr);
             }

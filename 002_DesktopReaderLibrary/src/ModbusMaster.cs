@@ -54,6 +54,8 @@ namespace DesktopReaderLibrary
             {
                 logger.Debug("Opening FTDI devices for {0}", m_ReaderType);
             }
+            // A device left open by an earlier Open is closed, not dropped with its handle
+            Close();
             // Create new instance of the FTDI class
             myFtdiDevice = new FTD2XX_NET.FTDI();
 
@@ -420,13 +422,13 @@ namespace DesktopReaderLibrary
                     var ftStatus = myFtdiDevice.Write(message, message.Length, ref byteswrites);
                     if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                     {
-                        mDebug("Failed to write data to reader: " + Utils.ByteArrayToHexString(message, 0, message.Length) + " " + ftStatus.ToString());
+                        mDebug("Failed to write data to reader: " + Utils.ByteArrayToHexString(message, 0, 7) + " " + ftStatus.ToString());
                     }
                     // A failed write is only logged; the read still runs and ends in a timeout or
                     // CRC status.
                     GetResponse(address, false, ref response, out bytesread);
                     sw.Stop();
-                    mDebug(">>> Writing data to reader: {0}ms (register {1}, length {2} bytes \n >>>>>> data:{3}", sw.Elapsed.TotalMilliseconds, start, message.Length, Utils.ByteArrayToHexString(message, 0, message.Length));
+                    mDebug(">>> Writing data to reader: {0}ms (register {1}, length {2} bytes \n >>>>>> header:{3}", sw.Elapsed.TotalMilliseconds, start, message.Length, Utils.ByteArrayToHexString(message, 0, 7));
                     exTime = DateTime.Now - st;
                     if (bytesread == 0)
                     {

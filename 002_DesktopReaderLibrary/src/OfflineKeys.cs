@@ -38,21 +38,21 @@ namespace DesktopReaderLibrary
         }
 
         /// <summary>
-        /// Writes every key value in full to the debug output and, when debug logging is on, to the
-        /// NLog log.
+        /// Writes the length of each key, not its value, to the debug output and, when debug logging
+        /// is on, to the NLog log.
         /// </summary>
         public void Print()
         {
             mDebug("########################################################################");
-            mDebug("DefaultKey:{0}", DefaultOfflineAuthKey);
-            mDebug("AuthKey:{0}", OfflineAuthKey);
-            mDebug("PICC:{0}", PiccKey);
+            mDebug("DefaultKey length:{0}", DefaultOfflineAuthKey.Length);
+            mDebug("AuthKey length:{0}", OfflineAuthKey.Length);
+            mDebug("PICC length:{0}", PiccKey.Length);
             mDebug("Custom Keys:");
             foreach (var keyvalue in CustomAuthKeys)
-                mDebug("ID:{0} Value:{1}", keyvalue.Key, keyvalue.Value);
+                mDebug("ID:{0} Value length:{1}", keyvalue.Key, keyvalue.Value.Length);
             mDebug("Custom PICC keys:");
             foreach (var keyvalue in CustomPiccKeys)
-                mDebug("ID:{0} Value:{1}", keyvalue.Key, keyvalue.Value);
+                mDebug("ID:{0} Value length:{1}", keyvalue.Key, keyvalue.Value.Length);
             mDebug("DoorApp ProjectID:{0}", DoorAppProjectID);
             mDebug("########################################################################");
         }

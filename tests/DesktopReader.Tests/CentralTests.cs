@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -38,6 +39,8 @@ namespace DesktopReader.Tests
                 // key slot 1: the offline authentication key 0011..., 16 bytes
                 Assert.Equal(new[] { 2, 0, 16, 0x0011 }, new[] { 212, 213, 214, 215 }.Select(r => devices.Get(Devices.READER, r)));
                 Assert.Equal(0, devices.Get(Devices.READER, 3));
+                // no key value reaches the debug log
+                Assert.Equal(0, Log.Occurrences("0F0E0D0C0B0A0908", app.Start) + Log.Occurrences("00112233445566778899AABBCCDDEEFF", app.Start));
             }
         }
 
@@ -95,6 +98,24 @@ namespace DesktopReader.Tests
         }
 
         [Fact]
+        public void ReaderArrivingWhileAKeyIsAtTheCentralIsShownWithIt()
+        {
+            using (CentralServer central = new CentralServer())
+            using (Devices devices = new Devices(reader: null))
+            using (App app = CentralMode(central))
+            {
+                Log.WaitFor("EroneReceiverThread; first read", app.Start);
+                // the reader thread holds the reader for 4 s while it waits for the arriving reader
+                app.Call("WndProc", Message.Create(IntPtr.Zero, 0x0219, (IntPtr)0x8000, IntPtr.Zero));
+                Thread.Sleep(500);
+                File.WriteAllText(devices.FileOf(Devices.READER), "0=1\n2=259\n");
+                devices.Set(Devices.RECEIVER, 1002, 1, 1003, 7, 1004, 4, 1005, 0x0811, 1006, 0x2233, 1001, 1);
+                Log.WaitFor("msg is Pro Remote (08112233)", app.Start);
+                Log.WaitFor("msg is Reader connected", app.Start);
+            }
+        }
+
+        [Fact]
         public void SecondWriteIsDoneWhileTheCentralAsksForIt()
         {
             using (CentralServer central = new CentralServer())
@@ -113,7 +134,7 @@ namespace DesktopReader.Tests
         [Fact]
         public void UnknownCentralAndReaderErrorsAreShown()
         {
-            using (CentralServer central = new CentralServer())
+            using (CentralServer central = new CentralServer("name|", "card|04111111|PHONE NUMBER||-1|\nname|"))
             using (Devices devices = new Devices())
             using (App app = CentralMode(central))
             {
@@ -121,6 +142,10 @@ namespace DesktopReader.Tests
                 app.WaitForReaderThread();
                 devices.PresentCard(0x04999999);
                 Log.WaitFor("msg is Unknown (04999999)", app.Start);
+
+                // a card type whose text holds braces
+                devices.PresentCard(0x04111111);
+                Log.WaitFor("DEBUG: Central Phone Number: +{0} (04111111)", app.Start);
 
                 devices.PresentCard(0x04BADBAD);
                 Log.WaitFor("msg is Error processing card (Unknown): User Suspended", app.Start);

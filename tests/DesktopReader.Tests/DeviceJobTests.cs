@@ -49,6 +49,10 @@ namespace DesktopReader.Tests
                 devices.PresentCard(0x04A1B2C3, 1 | 2);
                 Log.WaitFor("msg is Locker Lock read ID failed.", app.Start);
                 devices.Set(Devices.READER, "exception", 0, 1, 0);
+
+                // a card other than DESFire is typed as it is
+                devices.PresentCard(0x04A1B2C3);
+                Log.WaitFor("msg is Card 04A1B2C3 was sent to the active window", app.Start);
             }
         }
 

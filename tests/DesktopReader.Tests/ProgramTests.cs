@@ -49,6 +49,12 @@ namespace DesktopReader.Tests
                     Thread.Sleep(5);
                 }
                 Assert.Equal(new[] { "message 7", "message 6", "message 5", "message 4", "message 3", "message 2" }, Messages(app));
+
+                // rows of the same millisecond, and a row with itself, are equal
+                ListViewItemComparer comparer = new ListViewItemComparer();
+                ListViewItem row = new ListViewItem(new[] { "a", "", "5" });
+                Assert.Equal(0, comparer.Compare(row, row));
+                Assert.Equal(0, comparer.Compare(row, new ListViewItem(new[] { "b", "", "5" })));
             }
         }
 
