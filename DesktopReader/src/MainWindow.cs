@@ -358,11 +358,11 @@ namespace DesktopReader
         {
             if (m.Msg == WM_POWERBROADCAST)
             {
-                if (m.WParam.ToInt32() == (int)PBT_APMSUSPEND)
+                if (m.WParam.ToInt32() == PBT_APMSUSPEND)
                 {
                     mDebug("System is going to suspended state!");
                 }
-                if (m.WParam.ToInt32() == (int)PBT_APMRESUMEAUTOMATIC)
+                if (m.WParam.ToInt32() == PBT_APMRESUMEAUTOMATIC)
                 {
                     mDebug("-------------------");
                     mDebug("System is resuming!");
@@ -420,7 +420,7 @@ namespace DesktopReader
             base.WndProc(ref m);
         }
 
-        private void Form1_Load(object sender, EventArgs e )
+        private void MainWindow_Load(object sender, EventArgs e )
         {
             this.Left = (Screen.PrimaryScreen.WorkingArea.Right - this.Width - 10);
             this.Top = (Screen.PrimaryScreen.WorkingArea.Bottom - this.Height - 10);
@@ -739,14 +739,9 @@ namespace DesktopReader
                 new_segment.key = central.GetCentralSetting("AuthKeys");
                 new_segment.buffer = central.GetCentralSetting("WriteBuffer");
 
-                Int32 i = 3;                // set default value to 3 = Classic, Desfire,  default is 6
-                
-                i = Utils.ParseString(central.GetCentralSetting("WriteAddressClassic"), i);
-                new_segment.FileIDClassic = i;
-
-                i = 6;
-                i = Utils.ParseString(central.GetCentralSetting("WriteAddressDESFire"), i);
-                new_segment.FileIDDESFire = i;
+                // default file IDs: 3 for Classic, 6 for DESFire
+                new_segment.FileIDClassic = Utils.ParseString(central.GetCentralSetting("WriteAddressClassic"), 3);
+                new_segment.FileIDDESFire = Utils.ParseString(central.GetCentralSetting("WriteAddressDESFire"), 6);
 
                 // Save to settings
                 Properties.Settings.Default.CodeSegmentName = new_segment.name;
@@ -2001,7 +1996,7 @@ namespace DesktopReader
 
         private void ShowBalloonAndScreenMsg(String msg, ToolTipIcon icon, bool skipBallon)
         {
-            int icon1 = 0;
+            int imageIndex = 0;
 
 
             if (Properties.Settings.Default.setShowNotification &&
@@ -2031,49 +2026,49 @@ namespace DesktopReader
             switch (icon)
             {
                 case ToolTipIcon.Info:
-                    icon1 = 3;
+                    imageIndex = 3;
                     break;
                 case ToolTipIcon.Error:
-                    icon1 = 1;
+                    imageIndex = 1;
                     Error("{0}", msg);
                     break;
                 case ToolTipIcon.None:
-                    icon1 = 2;
+                    imageIndex = 2;
                     mDebug("{0}", msg);
                     break;
                 case ToolTipIcon.Warning:
-                    icon1 = 0;
+                    imageIndex = 0;
                     Warn("{0}", msg);
                     break;
                 default:
-                    icon1 = 1;
+                    imageIndex = 1;
                     break;
             }
 
-            AddMessageToList(msg, "", icon1);
+            AddMessageToList(msg, "", imageIndex);
 
             Thread.Sleep(100);
         }
 
         private void AddMessageToList(String title, String description, int icon)
         {
-            String[] mystringar = new String[3];
-            mystringar[0] = title;
+            String[] columns = new String[3];
+            columns[0] = title;
 
             if (description.Length > 0)
             {
-                mystringar[0] = title + " (" + description + ")";
+                columns[0] = title + " (" + description + ")";
             }
 
-            mystringar[1] = DateTime.Now.ToString("G");
+            columns[1] = DateTime.Now.ToString("G");
 
-            mystringar[2] = (DateTime.Now.Ticks / 10000).ToString();
+            columns[2] = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond).ToString();
 
             try
             {
                 lstwMessages.BeginUpdate();
 
-                ListViewItem item = new ListViewItem(mystringar, icon);
+                ListViewItem item = new ListViewItem(columns, icon);
 
                 if (lstwMessages.Items.Count > 0 && addNewMessage == false)
                 {
@@ -2506,7 +2501,7 @@ namespace DesktopReader
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
             this.Deactivate += new System.EventHandler(this.MainWindow_Deactivate);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.MainWindow_Load);
             this.Leave += new System.EventHandler(this.MainWindow_Leave);
             this.panel1.ResumeLayout(false);
             this.panel1.PerformLayout();
