@@ -8,8 +8,8 @@ using Xunit;
 namespace DesktopReader.Tests
 {
     /// <summary>
-    /// The central connection and cards sent to the central (J4, J5, J9, J10), through the
-    /// program's main window and the stand-in central.
+    /// The central connection and cards sent to the central, through the program's main window
+    /// and the stand-in central.
     /// </summary>
     public class CentralTests
     {

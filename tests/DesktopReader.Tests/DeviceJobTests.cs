@@ -6,7 +6,7 @@ namespace DesktopReader.Tests
 {
     /// <summary>
     /// The remote-key receiver, the locker lock, the offline code segment, the work after a read
-    /// and the firmware upgrade (J6, J7, J8, J11, J12), through the program's main window.
+    /// and the firmware upgrade, through the program's main window.
     /// </summary>
     public class DeviceJobTests
     {

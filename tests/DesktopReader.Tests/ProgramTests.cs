@@ -9,8 +9,8 @@ using Xunit;
 namespace DesktopReader.Tests
 {
     /// <summary>
-    /// Start, reader detection, keyboard wedge, settings, the sleep and exit (J1,
-    /// J2, J3, J13, J15, J16), through the program's main window.
+    /// Start, reader detection, keyboard wedge, settings, the sleep and exit, through the
+    /// program's main window.
     /// </summary>
     public class ProgramTests
     {
